@@ -1,0 +1,10 @@
+namespace BackupManager.Core.Model;
+
+
+
+
+
+
+
+
+public sealed record StorageCapacity(long? TotalBytes, long FreeBytes, string Source);

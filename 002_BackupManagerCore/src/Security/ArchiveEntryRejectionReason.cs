@@ -1,0 +1,14 @@
+namespace BackupManager.Core.Security;
+
+public enum ArchiveEntryRejectionReason
+{
+    None,
+    Empty,
+    NullCharacter,
+    AbsolutePath,
+    DriveQualified,
+    ParentTraversal,
+    AlternateDataStream,
+    InvalidCharacter,
+    OutsideDestination
+}

@@ -1,0 +1,11 @@
+namespace BackupManager.Core.Updates;
+
+public enum UpdatePhase
+{
+    Idle,
+    Available,
+    Downloading,
+    WaitingForBackups,
+    Installing,
+    Failed
+}
