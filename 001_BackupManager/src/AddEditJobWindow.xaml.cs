@@ -6,6 +6,7 @@
  * tables. Combo values are matched and parsed as digit strings, and the caller reads Job once
  * DialogResult is true.
  */
+using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Win32;

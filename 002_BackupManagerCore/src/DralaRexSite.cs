@@ -15,6 +15,9 @@ public static class DralaRexSite
 
     public const string Home = $"https://{Domain}";
 
+    /// <summary>Адрес сайта, которому принадлежат ссылки на обновления.</summary>
+    public const string BaseUrl = Home;
+
     public const string Guide = $"{Home}/guide";
 
     public const string Contacts = $"{Home}/contacts";

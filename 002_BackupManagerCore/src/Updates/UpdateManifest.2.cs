@@ -5,7 +5,6 @@ using System.Text.Json.Serialization;
 using System.Text.RegularExpressions;
 using BackupManager.Core.Licensing;
 using BackupManager.Core.Model;
-using BackupManager.Core.Platform;
 using BackupManager.Core.Security;
 
 namespace BackupManager.Core.Updates;
