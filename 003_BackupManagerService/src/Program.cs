@@ -4,7 +4,7 @@ using BackupManager.Core.Abstractions;
 using BackupManager.Core.Ipc;
 using BackupManager.Core.Model;
 using BackupManager.Core.Updates;
-using BackupManager.Databases;
+using BackupManager.Core.Utils;
 using BackupManager.Infrastructure.Configuration;
 using BackupManager.Infrastructure.DependencyInjection;
 using BackupManager.Infrastructure.Updates;
@@ -48,7 +48,6 @@ public class Program
             });
 
             builder.Services.AddBackupManager(paths.DataDirectory, typeof(Program).Assembly.GetName().Version?.ToString(3) ?? "1.0.0");
-            builder.Services.AddDatabaseBackup();
             builder.Services.AddSingleton(logLevel);
             builder.Services.AddSingleton<RunningOperations>();
             builder.Services.AddSingleton<IpcConnections>();
@@ -59,7 +58,7 @@ public class Program
             builder.Services.AddSingleton(sp => new UpdateService(
                 new UpdateOptions
                 {
-                    Product = SiteProduct.ReRunner,
+                    Product = SiteProduct.Backupper,
                     ProductName = "DralaRex Backupper",
                     CurrentVersion = typeof(Program).Assembly.GetName().Version ?? new Version(1, 0, 0),
                     StateFile = Path.Combine(paths.StateDirectory, "update.json"),

@@ -6,6 +6,7 @@
  * row in one transaction. Reads return the deserialized payloads newest first, and most failures
  * are logged rather than thrown.
  */
+using BackupManager.Core.Abstractions;
 using BackupManager.Core.Logging;
 using BackupManager.Core.Models;
 using BackupManager.Core.Utils;
@@ -22,7 +23,7 @@ namespace BackupManager.Core.History
     /// <summary>
     /// Verwaltet die Historie der Backup-Vorgänge in der SQLite-Datenbank.
     /// </summary>
-    public class HistoryStore
+    public class HistoryStore : IHistoryStore
     {
         private readonly AppDatabase _database;
         private readonly string _legacyFilePath;
@@ -45,6 +46,17 @@ namespace BackupManager.Core.History
             // Migration runs without the lock because no other caller can reach the instance
             // before the constructor returns.
             MigrateLegacyFileIfNeeded();
+        }
+
+        /// <summary>
+        /// Opens the database once under the lock, so a missing or locked app.db shows at start.
+        /// </summary>
+        public System.Threading.Tasks.Task InitializeAsync(System.Threading.CancellationToken ct)
+        {
+            _lock.Wait(ct);
+            try { using var connection = _database.OpenConnection(); }
+            finally { _lock.Release(); }
+            return System.Threading.Tasks.Task.CompletedTask;
         }
 
         public List<BackupHistory> Load()

@@ -22,3 +22,16 @@ public enum DesktopLogSource
 }
 
 public enum LogLevel { Debug, Info, Warn, Error, Critical }
+
+/// <summary>
+/// Static log for core classes built outside dependency injection; the service points
+/// <see cref="Logger"/> at its own log.
+/// </summary>
+public static class AppLogger
+{
+    public static Microsoft.Extensions.Logging.ILogger Logger { get; set; } = Microsoft.Extensions.Logging.Abstractions.NullLogger.Instance;
+
+    public static void Info(string message) => Microsoft.Extensions.Logging.LoggerExtensions.LogInformation(Logger, "{Message}", message);
+
+    public static void Error(string message, Exception exception) => Microsoft.Extensions.Logging.LoggerExtensions.LogError(Logger, exception, "{Message}", message);
+}

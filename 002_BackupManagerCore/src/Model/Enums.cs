@@ -22,7 +22,53 @@ public enum ReportDestination
     /// <summary>Server job storage (default).</summary>
     JobStorage = 0,
     /// <summary>Dedicated report-only storage (FTP/FTPS/SFTP/S3/WebDAV).</summary>
-    DedicatedStorage = 1
+    DedicatedStorage = 1,
+    /// <summary>The hub, over the agent's direct channel.</summary>
+    Hub = 2
+}
+
+/// <summary>How a backup run ended.</summary>
+public enum BackupStatus
+{
+    Pending = 0,
+    Running = 1,
+    Success = 2,
+    Warning = 3,
+    Failed = 4,
+    Cancelled = 5
+}
+
+public enum BackupType
+{
+    Full = 0,
+    Differential = 1,
+    Log = 2
+}
+
+/// <summary>What kind of fault stopped a run.</summary>
+public enum ErrorCategory
+{
+    Unknown = 0,
+    Configuration = 1,
+    Network = 2,
+    Storage = 3,
+    Archive = 4,
+    TransferTimeout = 5
+}
+
+/// <summary>A job's health as the last runs show it.</summary>
+public enum JobHealthState
+{
+    Unknown = 0,
+    Healthy = 1,
+    Warning = 2,
+    Failed = 3
+}
+
+public enum ActiveOperationKind
+{
+    Backup = 0,
+    Restore = 1
 }
 
 public enum ScheduleKind

@@ -1,3 +1,5 @@
+using BackupManager.Core.Models;
+
 namespace BackupManager.Core.Model;
 
 /// <summary>
