@@ -4,6 +4,7 @@
  * that folder, so they run one at a time.
  */
 using BackupManager.Core.Services;
+using BackupManager.Core.Utils;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -37,11 +38,36 @@ internal static class TestEnvironment
         return path;
     }
 
+    public static async Task WaitUntil(Func<bool> condition, int seconds = 20)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(seconds);
+        while (!condition())
+        {
+            if (DateTime.UtcNow > deadline)
+                throw new TimeoutException("condition not met in time");
+            await Task.Delay(50);
+        }
+    }
+
     private static string FindRoot()
     {
         var dir = new DirectoryInfo(AppContext.BaseDirectory);
         while (dir != null && !File.Exists(Path.Combine(dir.FullName, "BackupManager.sln")))
             dir = dir.Parent;
         return dir?.FullName ?? throw new InvalidOperationException("BackupManager.sln not found");
+    }
+}
+
+/// <summary>Service folders in a temporary directory.</summary>
+internal sealed class TempPaths : IAppPaths
+{
+    public string DataDirectory { get; } = TestEnvironment.TempFolder();
+    public string LogsDirectory => Path.Combine(DataDirectory, "Logs");
+    public string StateDirectory => Path.Combine(DataDirectory, "State");
+
+    public void EnsureCreated()
+    {
+        Directory.CreateDirectory(LogsDirectory);
+        Directory.CreateDirectory(StateDirectory);
     }
 }
