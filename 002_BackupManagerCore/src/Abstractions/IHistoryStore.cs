@@ -2,10 +2,10 @@ using BackupManager.Core.Models;
 
 namespace BackupManager.Core.Abstractions;
 
-/// <summary>History of finished runs.</summary>
+/// <summary>История законченных запусков заданий.</summary>
 public interface IHistoryStore
 {
-    /// <summary>Prepares the store before the first run is recorded.</summary>
+    /// <summary>Готовит хранилище до записи первого запуска.</summary>
     Task InitializeAsync(CancellationToken ct);
 
     void Add(BackupHistory history);

@@ -1,6 +1,6 @@
 namespace BackupManager.Core.Abstractions;
 
-/// <summary>Secrets kept apart from the settings: passwords, connection codes, private keys.</summary>
+/// <summary>Секреты отдельно от настроек: пароли, коды подключения, закрытые ключи.</summary>
 public interface ISecretStore
 {
     Task<string?> GetAsync(string secretId, CancellationToken ct);

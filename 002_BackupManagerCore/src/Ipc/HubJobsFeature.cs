@@ -1,8 +1,8 @@
 namespace BackupManager.Core.Ipc;
 
 /// <summary>
-/// Whether the hub manages this machine's jobs: follows
-/// <see cref="Model.ReportingSettings.AllowHubJobManagement"/> (off by default), set from the settings at start.
+/// Управляет ли Центр заданиями этой машины: следует за
+/// <see cref="Model.ReportingSettings.AllowHubJobManagement"/> (по умолчанию выключено), задаётся из настроек при старте.
 /// </summary>
 public static class HubJobsFeature
 {

@@ -2,6 +2,9 @@
  * Severity and source enums for logging. AppLogLevel and DesktopLogSource use explicit numbers, so
  * their stored values stay fixed.
  */
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Logging.Abstractions;
+
 namespace BackupManager.Core.Logging;
 
 /// <summary>Structured log severity.</summary>
@@ -29,9 +32,9 @@ public enum LogLevel { Debug, Info, Warn, Error, Critical }
 /// </summary>
 public static class AppLogger
 {
-    public static Microsoft.Extensions.Logging.ILogger Logger { get; set; } = Microsoft.Extensions.Logging.Abstractions.NullLogger.Instance;
+    public static ILogger Logger { get; set; } = NullLogger.Instance;
 
-    public static void Info(string message) => Microsoft.Extensions.Logging.LoggerExtensions.LogInformation(Logger, "{Message}", message);
+    public static void Info(string message) => Logger.LogInformation("{Message}", message);
 
-    public static void Error(string message, Exception exception) => Microsoft.Extensions.Logging.LoggerExtensions.LogError(Logger, exception, "{Message}", message);
+    public static void Error(string message, Exception exception) => Logger.LogError(exception, "{Message}", message);
 }
