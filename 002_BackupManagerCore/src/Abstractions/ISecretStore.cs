@@ -6,6 +6,4 @@ public interface ISecretStore
     Task<string?> GetAsync(string secretId, CancellationToken ct);
 
     Task SetAsync(string secretId, string value, CancellationToken ct);
-
-    Task DeleteAsync(string secretId, CancellationToken ct);
 }

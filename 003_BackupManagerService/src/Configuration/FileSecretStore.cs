@@ -19,19 +19,13 @@ public sealed class FileSecretStore(string filePath) : ISecretStore
         finally { _lock.Release(); }
     }
 
-    public Task SetAsync(string secretId, string value, CancellationToken ct) =>
-        ChangeAsync(secrets => secrets[secretId] = Protect(value), ct);
-
-    public Task DeleteAsync(string secretId, CancellationToken ct) =>
-        ChangeAsync(secrets => secrets.Remove(secretId), ct);
-
-    private async Task ChangeAsync(Action<Dictionary<string, string>> change, CancellationToken ct)
+    public async Task SetAsync(string secretId, string value, CancellationToken ct)
     {
         await _lock.WaitAsync(ct);
         try
         {
             var secrets = Load();
-            change(secrets);
+            secrets[secretId] = Protect(value);
             Directory.CreateDirectory(Path.GetDirectoryName(filePath)!);
             await File.WriteAllTextAsync(filePath, JsonSerializer.Serialize(secrets), ct);
             if (!OperatingSystem.IsWindows())

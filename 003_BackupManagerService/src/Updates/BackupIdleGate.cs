@@ -8,7 +8,7 @@ public sealed class BackupIdleGate(JobLockManager locks, RunningOperations opera
 {
     public TimeSpan PollInterval { get; init; } = TimeSpan.FromSeconds(30);
 
-    public bool IsIdle(int connectedClients) => locks.HeldCount == 0 && operations.Count == 0 && connectedClients == 0;
+    private bool IsIdle(int connectedClients) => locks.HeldCount == 0 && operations.Count == 0 && connectedClients == 0;
 
     public async Task WaitForIdleAsync(Func<int> connectedClients, CancellationToken ct)
     {
