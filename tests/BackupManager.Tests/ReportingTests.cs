@@ -132,12 +132,12 @@ public class ReportingTests : IAsyncLifetime
                     MachineName = machine, MachineKeyTag = ClientIdentity.KeyTag(publicKey), Serial = serial, IssuedAtUtc = DateTimeOffset.UtcNow,
                     Jobs = [new BackupJob { Name = $"Central {serial}", Source = "/srv/a", Destination = "/srv/b" }]
                 }, Web)), signer), Web));
-            async Task<string> ReportedStatus()
+            async Task<MachineJobsState> ReportedState()
             {
                 await worker.SyncAsync(settings, CancellationToken.None);
                 var state = JsonSerializer.Deserialize<MachineJobsStateFile>(File.ReadAllText(Directory.GetFiles(Path.Combine(_hubRoot, "jobs-state")).Single()), Web)!;
                 Assert.True(ManagedJobsSignature.VerifyState(state, publicKey));
-                return JsonSerializer.Deserialize<MachineJobsState>(state.Payload, Web)!.Status;
+                return JsonSerializer.Deserialize<MachineJobsState>(state.Payload, Web)!;
             }
 
             Publish(5, Environment.MachineName, hubCertificate);
@@ -145,8 +145,13 @@ public class ReportingTests : IAsyncLifetime
             var applied = Assert.Single(JobStore.Load());
             Assert.Equal("Central 5", applied.Name);
             applied.Name = "Local edit";
+            applied.ScheduleEnabled = true;
+            applied.ScheduleDays = [DayOfWeek.Friday, DayOfWeek.Monday];
+            applied.ScheduleTime = new TimeSpan(7, 30, 0);
             JobStore.Save([applied]);
-            Assert.Equal("applied", await ReportedStatus());
+            var reported = await ReportedState();
+            Assert.Equal("applied", reported.Status);
+            Assert.Equal("Mon, Fri 07:30", Assert.Single(reported.Jobs).Schedule);
             Assert.Equal("Local edit", Assert.Single(JobStore.Load()).Name);
 
             using var forgerKey = RSA.Create(2048);
@@ -156,7 +161,7 @@ public class ReportingTests : IAsyncLifetime
             {
                 Publish(serial, machine, signer);
                 await worker.SyncAsync(settings, CancellationToken.None);
-                Assert.Equal("rejected", await ReportedStatus());
+                Assert.Equal("rejected", (await ReportedState()).Status);
                 Assert.Equal("Local edit", Assert.Single(JobStore.Load()).Name);
             }
         }

@@ -53,7 +53,7 @@ public class ServiceJobTests
     };
 
     [Fact]
-    public async Task A_due_job_runs_once_with_the_apps_log_lines_and_its_last_run_saved()
+    public async Task A_due_job_runs_once_a_day_with_the_apps_log_lines_even_when_its_saved_last_run_is_set_back()
     {
         TestEnvironment.ResetData();
         var job = SavedJob(SourceWithFiles(), mirror: true);
@@ -63,12 +63,16 @@ public class ServiceJobTests
 
         await worker.StartAsync(CancellationToken.None);
         await TestEnvironment.WaitUntil(() => history.GetLatest().Count == 1 && services.GetRequiredService<RunningOperations>().Count == 0);
+        var saved = Assert.Single(JobStore.Load());
+        Assert.NotNull(saved.LastRun);
+        // The desktop app writes back the list it read before the run.
+        saved.LastRun = null;
+        JobStore.Save([saved]);
         await Task.Delay(500);
         await worker.StopAsync(CancellationToken.None);
 
         Assert.Equal(JobStatus.Success, Assert.Single(history.GetLatest()).Status);
         Assert.True(File.Exists(Path.Combine(job.Destination, "f0001.txt")));
-        Assert.NotNull(Assert.Single(JobStore.Load()).LastRun);
         var lines = File.ReadAllLines(BackupLog.FilePath).Where(l => l.Length > 0).Select(l => l[22..]).ToList();
         Assert.Equal($"=== Docs (planifiée) : {job.Source} -> {job.Destination} (miroir) ===", lines[0]);
         Assert.Equal("--- Terminé : Docs (code robocopy 1) ---", lines[^1]);

@@ -87,7 +87,9 @@ public sealed class HubJobSyncWorker(IAppPaths paths, ISettingsRepository settin
             Jobs = JobStore.Load().Select(j => new MachineJobInfo
             {
                 Id = j.Id, Name = j.Name, Enabled = j.ScheduleEnabled, ManagedByHub = sync.ManagedJobs.Contains(j.Id),
-                Sources = j.Source, Storage = j.Destination, Schedule = j.ScheduleDisplay
+                Sources = j.Source, Storage = j.Destination, Schedule = j.ScheduleEnabled && j.ScheduleDays.Count > 0
+                    ? $"{string.Join(", ", j.ScheduleDays.OrderBy(d => (int)d).Select(d => Localization.DayShort((int)d)))} {j.ScheduleTime:hh\\:mm}"
+                    : string.Empty
             }).ToList()
         };
         var stateFile = ManagedJobsSignature.SignState(JsonSerializer.Serialize(state, Json), key);
