@@ -148,6 +148,7 @@ namespace BackupManager.Views
         {
             if (sender is not Button button || button.Tag is not BackupJob job) return;
             _state.StopJob(job);
+            _cts?.Cancel();
         }
 
         private void RowActions_Click(object sender, RoutedEventArgs e)
