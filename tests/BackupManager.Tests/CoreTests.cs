@@ -31,13 +31,18 @@ public class JobStoreTests
     }
 
     [Fact]
-    public void An_unreadable_jobs_file_loads_as_an_empty_list()
+    public void An_unreadable_jobs_file_loads_as_an_empty_list_and_is_kept_aside_from_the_next_save()
     {
         TestEnvironment.ResetData();
         Directory.CreateDirectory(TestEnvironment.DataFolder);
-        File.WriteAllText(Path.Combine(TestEnvironment.DataFolder, "jobs.json"), "{ not json");
+        var path = Path.Combine(TestEnvironment.DataFolder, "jobs.json");
+        File.Delete(path + ".bad");
+        File.WriteAllText(path, "[{ \"Name\": \"Documents\", ");
 
         Assert.Empty(JobStore.Load());
+        JobStore.Save([new BackupJob { Name = "Photos" }]);
+
+        Assert.Equal("[{ \"Name\": \"Documents\", ", File.ReadAllText(path + ".bad"));
     }
 }
 
@@ -142,5 +147,35 @@ public class SchedulerTests
         var noDays = Job();
         noDays.ScheduleDays = [];
         Assert.False(Scheduler.IsDue(noDays, Monday0800));
+    }
+}
+
+public class BackupFileCryptoTests
+{
+    [Fact]
+    public async Task An_encrypted_backup_decrypts_back_and_reordered_or_cut_chunks_are_refused()
+    {
+        var folder = TestEnvironment.TempFolder();
+        string In(string name) => Path.Combine(folder, name);
+        var data = new byte[2 * 65536 + 100];
+        Random.Shared.NextBytes(data);
+        File.WriteAllBytes(In("db.bak"), data);
+        await BackupManager.Core.Security.BackupFileCrypto.EncryptFileAsync(In("db.bak"), In("db.enc"), "secret");
+
+        await BackupManager.Core.Security.BackupFileCrypto.DecryptFileAsync(In("db.enc"), In("db.out"), "secret");
+        Assert.Equal(data, File.ReadAllBytes(In("db.out")));
+
+        // Header 22 bytes, then chunks of 4 + 12 + 65536 + 16 bytes: the first two change places.
+        var file = File.ReadAllBytes(In("db.enc"));
+        const int header = 22, chunk = 65568;
+        var swapped = file[..header].Concat(file[(header + chunk)..(header + 2 * chunk)])
+            .Concat(file[header..(header + chunk)]).Concat(file[(header + 2 * chunk)..]).ToArray();
+        File.WriteAllBytes(In("swapped.enc"), swapped);
+        await Assert.ThrowsAsync<InvalidDataException>(() =>
+            BackupManager.Core.Security.BackupFileCrypto.DecryptFileAsync(In("swapped.enc"), In("swapped.out"), "secret"));
+
+        File.WriteAllBytes(In("cut.enc"), file[..(header + chunk + 2)]);
+        await Assert.ThrowsAsync<InvalidDataException>(() =>
+            BackupManager.Core.Security.BackupFileCrypto.DecryptFileAsync(In("cut.enc"), In("cut.out"), "secret"));
     }
 }

@@ -107,15 +107,22 @@ public static class BackupFileCrypto
         var cipher = new byte[ChunkPlainSize];
         var plain = new byte[ChunkPlainSize];
 
-        // Reading stops when the length field cannot be read in full, which is the normal exit at
-        // end of file after the last tag.
-        while (await fin.ReadAsync(lenBuf, ct) == 4)
+        // Reading stops at end of file after the last tag; a length field cut short is corrupt.
+        // Each chunk's nonce must be the one its position gives, so reordered or repeated chunks
+        // are rejected.
+        long chunkIndex = 0;
+        int lenRead;
+        while ((lenRead = await fin.ReadAtLeastAsync(lenBuf, lenBuf.Length, throwOnEndOfStream: false, ct)) > 0)
         {
+            if (lenRead < lenBuf.Length)
+                throw new InvalidDataException("Corrupt encrypted backup (chunk length).");
             int cipherLen = BitConverter.ToInt32(lenBuf, 0);
             // Lengths outside 1 to 65536 are rejected, so the reads stay inside the fixed buffers.
             if (cipherLen <= 0 || cipherLen > ChunkPlainSize)
                 throw new InvalidDataException("Corrupt encrypted backup (chunk length).");
             await fin.ReadExactlyAsync(nonce, ct);
+            if (!nonce.AsSpan().SequenceEqual(NonceFor(salt, chunkIndex++)))
+                throw new InvalidDataException("Corrupt encrypted backup (chunk order).");
             await fin.ReadExactlyAsync(cipher.AsMemory(0, cipherLen), ct);
             await fin.ReadExactlyAsync(tag, ct);
             // A wrong password or an altered chunk fails the tag check here and throws; chunks

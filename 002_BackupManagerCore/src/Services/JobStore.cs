@@ -30,6 +30,8 @@ public static class JobStore
         }
         catch
         {
+            // The unreadable file is kept aside, so the next Save does not lose the jobs it holds.
+            try { File.Copy(FilePath, FilePath + ".bad", overwrite: true); } catch { }
             return [];
         }
     }
