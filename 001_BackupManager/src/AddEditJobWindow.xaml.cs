@@ -161,6 +161,7 @@ public partial class AddEditJobWindow : Window
     {
         bool mirror = MirrorCheck.IsChecked == true;
         OptCopySubdirs.IsEnabled = !mirror;
+        OptPurge.IsEnabled = !mirror;
         OptExcludeOlder.IsEnabled = !mirror;
     }
 

@@ -236,7 +236,7 @@ public static class ZipPartHelper
             {
                 Name = Path.GetFileName(setPath),
                 FullName = first.FullName,
-                Extension = ".zip",
+                Extension = Path.GetExtension(setPath),
                 Size = ordered.Sum(f => f.Size),
                 Created = ordered.Max(f => f.Created),
                 Modified = ordered.Max(f => f.Modified)

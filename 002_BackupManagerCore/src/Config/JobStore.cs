@@ -49,8 +49,8 @@ public class JobStore : IJobStore
 ---------------------------------------------------------- */
     public async Task SaveAllAsync(List<BackupJob> jobs)
     {
-        // Failures in `ReplaceAll` are logged there and not rethrown. This method therefore
-        // completes normally even when nothing was saved.
+        // Failures in `ReplaceAll` are logged there and rethrown, so a caller never takes an
+        // unsaved list for a saved one.
         await _lock.WaitAsync();
         try { ReplaceAll(jobs); }
         finally { _lock.Release(); }
@@ -198,6 +198,7 @@ ON CONFLICT(Id) DO UPDATE SET JsonPayload = excluded.JsonPayload;";
         catch (Exception ex)
         {
             AppLogger.Error("Save Jobs Failed", ex);
+            throw;
         }
     }
 

@@ -45,6 +45,7 @@ public class BackupEngine
     /// must be reached once per run to keep the count balanced.
     /// </summary>
     private readonly AppStateStore _appStateStore;
+    private static readonly SemaphoreSlim AppStateGate = new(1, 1);
     private readonly SettingsStore _settingsStore;
     private readonly LicenseService _licenseService;
     private readonly PanelApiClient _panelApiClient;
@@ -125,11 +126,18 @@ public class BackupEngine
 
         try
         {
-            var appState = await _appStateStore.LoadAsync();
-            // Math.Max clamps a counter that has drifted below zero: with a stored value of -1 the
-            // new value is max(0, 0) = 0, not -1 + 1 with the next decrement going negative again.
-            appState.ActiveRuns = Math.Max(0, appState.ActiveRuns + 1);
-            await _appStateStore.SaveAsync(appState);
+            // One run at a time loads, changes and saves the counters, so concurrent runs keep
+            // each other's updates.
+            await AppStateGate.WaitAsync();
+            try
+            {
+                var appState = await _appStateStore.LoadAsync();
+                // Math.Max clamps a counter that has drifted below zero: with a stored value of -1 the
+                // new value is max(0, 0) = 0, not -1 + 1 with the next decrement going negative again.
+                appState.ActiveRuns = Math.Max(0, appState.ActiveRuns + 1);
+                await _appStateStore.SaveAsync(appState);
+            }
+            finally { AppStateGate.Release(); }
 
             AppLogger.Info($"Backup started: {job.Name} ({job.JobType})");
             AppLog.Info(LogEvents.Backup("started"), $"{job.Name} ({job.JobType})", new
@@ -779,10 +787,14 @@ public class BackupEngine
             AppLogger.Info("Backup file encrypted: " + result.FilePath);
             return true;
         }
+        catch (OperationCanceledException)
+        {
+            // Rethrown so that a cancel thrown by CheckPoint ends the run as CANCELLED, not as an
+            // ENCRYPT failure.
+            throw;
+        }
         catch (Exception ex)
         {
-            // A cancel thrown by CheckPoint is also caught here, so a cancel during encryption is
-            // reported as ENCRYPT, not CANCELLED.
             result.Success = false;
             result.ErrorStage = "ENCRYPT";
             result.Message = ex.Message;
@@ -1487,23 +1499,28 @@ public class BackupEngine
 
         // The state is loaded again, not reused from RunAsync, so counter changes made by other
         // runs in the meantime are kept.
-        var appState = await _appStateStore.LoadAsync();
-
-        if (result.Success)
+        await AppStateGate.WaitAsync();
+        try
         {
-            appState.LastBackupTime = result.EndTime;
-            appState.LastBackupFile = result.FilePath;
-            appState.SuccessfulRuns++;
-        }
-        else
-        {
-            appState.LastError = result.Message;
-            appState.FailedRuns++;
-        }
+            var appState = await _appStateStore.LoadAsync();
 
-        // Same clamp as the increment in RunAsync: a count of 0 stays 0 and never goes negative.
-        appState.ActiveRuns = Math.Max(0, appState.ActiveRuns - 1);
-        await _appStateStore.SaveAsync(appState);
+            if (result.Success)
+            {
+                appState.LastBackupTime = result.EndTime;
+                appState.LastBackupFile = result.FilePath;
+                appState.SuccessfulRuns++;
+            }
+            else
+            {
+                appState.LastError = result.Message;
+                appState.FailedRuns++;
+            }
+
+            // Same clamp as the increment in RunAsync: a count of 0 stays 0 and never goes negative.
+            appState.ActiveRuns = Math.Max(0, appState.ActiveRuns - 1);
+            await _appStateStore.SaveAsync(appState);
+        }
+        finally { AppStateGate.Release(); }
 
         // The run is completed before logging and notifying, so the Desktop sees the end state
         // even if a notification call later throws.

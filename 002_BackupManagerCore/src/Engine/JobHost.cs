@@ -15,6 +15,7 @@ public sealed class JobHost : IDisposable
     private System.Threading.Timer? _retryTimer;
     private bool _loopsStarted;
     private bool _disposed;
+    private readonly object _sync = new();
     private const string GateName = @"Global\ZenvoMex.Scheduler";
 
     public JobHost(Scheduler scheduler)
@@ -26,7 +27,7 @@ public sealed class JobHost : IDisposable
 
     public void Start()
     {
-        if (_loopsStarted || _disposed) return;
+        if (_loopsStarted || _disposed || _retryTimer != null) return;
 
         if (TryAcquireGate())
         {
@@ -44,20 +45,24 @@ public sealed class JobHost : IDisposable
 
     /// <summary>
     /// This timer callback only tears down the timer once the loops are running or the host is
-    /// disposed. Otherwise it starts the scheduler the first time the gate is won.
+    /// disposed. Otherwise it starts the scheduler the first time the gate is won. It runs under
+    /// the lock Stop takes, and does nothing once Stop has dropped the timer.
     /// </summary>
     private void RetryAcquire(object? state)
     {
-        if (_loopsStarted || _disposed)
+        lock (_sync)
         {
+            if (_loopsStarted || _disposed || _retryTimer is null)
+            {
+                _retryTimer?.Dispose();
+                _retryTimer = null;
+                return;
+            }
+            if (!TryAcquireGate()) return;
             _retryTimer?.Dispose();
             _retryTimer = null;
-            return;
+            StartLoops();
         }
-        if (!TryAcquireGate()) return;
-        _retryTimer?.Dispose();
-        _retryTimer = null;
-        StartLoops();
     }
 
     private bool TryAcquireGate()
@@ -91,23 +96,27 @@ public sealed class JobHost : IDisposable
 
     public void Stop()
     {
-        if (_disposed) return;
-        _scheduler.Stop();
-        _retryTimer?.Dispose();
-        _retryTimer = null;
-        if (_gate != null)
+        lock (_sync)
         {
-            try { _gate.Release(); } catch { }
-            try { _gate.Dispose(); } catch { }
-            _gate = null;
+            if (_disposed) return;
+            _scheduler.Stop();
+            _retryTimer?.Dispose();
+            _retryTimer = null;
+            if (_gate != null)
+            {
+                try { _gate.Release(); } catch { }
+                try { _gate.Dispose(); } catch { }
+                _gate = null;
+            }
+            _loopsStarted = false;
         }
-        _loopsStarted = false;
     }
 
     public void Dispose()
     {
         if (_disposed) return;
-        _disposed = true;
+        // Stop runs first: once _disposed is set it does nothing.
         Stop();
+        _disposed = true;
     }
 }

@@ -60,15 +60,17 @@ public sealed class RemoteCommandDispatcher
 
         // Single worker: backups must not run concurrently. If a batch is already
         // running, queue the new commands (processed FIFO after the current batch).
-        if (Interlocked.Exchange(ref _running, 1) == 1)
+        // The flag is tested under the lock the drain loop holds when it finds the queue empty
+        // and clears the flag, so commands are never queued after the last drain.
+        lock (_queueSync)
         {
-            lock (_queueSync)
+            if (Interlocked.Exchange(ref _running, 1) == 1)
             {
                 foreach (var cmd in commands)
                     _pending.Enqueue(cmd);
+                AppLogger.Warning($"Remote commands queued ({commands.Count}): previous batch is still running");
+                return;
             }
-            AppLogger.Warning($"Remote commands queued ({commands.Count}): previous batch is still running");
-            return;
         }
 
         try
@@ -82,7 +84,7 @@ public sealed class RemoteCommandDispatcher
                 PanelCommand[] queued;
                 lock (_queueSync)
                 {
-                    if (_pending.Count == 0) break;
+                    if (_pending.Count == 0) { Interlocked.Exchange(ref _running, 0); break; }
                     queued = _pending.ToArray();
                     _pending.Clear();
                 }
@@ -90,11 +92,12 @@ public sealed class RemoteCommandDispatcher
                 await RunBatchAsync(queued);
             }
         }
-        finally
+        catch
         {
-            // Clearing the flag in finally lets the next DispatchAsync call run even if a batch
+            // Clearing the flag on failure lets the next DispatchAsync call run even if a batch
             // threw.
             Interlocked.Exchange(ref _running, 0);
+            throw;
         }
     }
 

@@ -2,8 +2,9 @@
  * Keeps a SQLite log keyed by remote command id so that a redelivered command runs only once.
  * TryClaim either inserts a Processing row or reports the stored outcome, and Complete then
  * overwrites the row with Done or Failed. A Processing row older than StaleAfter is taken over by
- * the next claim, which only refreshes its timestamp. Each call opens its own connection, and
- * database errors are swallowed: TryClaim then lets the command run, and Complete records nothing.
+ * the one claim whose refresh of its timestamp still finds the stale value. Each call opens its own
+ * connection, and database errors are swallowed: TryClaim then lets the command run, and Complete
+ * records nothing.
  */
 using BackupManager.Core.Users;
 using Microsoft.Data.Sqlite;
@@ -124,15 +125,19 @@ SELECT Status, Error, UpdatedUtc FROM RemoteCommandLogs WHERE CommandId = $id;
             if (DateTime.UtcNow - updatedUtc < StaleAfter)
                 return new RemoteCommandClaim(false, false);
 
+            // The read ends first, so the update below sees a row another claim changed meanwhile.
+            reader.Close();
             using var takeOver = connection.CreateCommand();
             // Only the timestamp is refreshed and Status stays Processing, so the new attempt
-            // holds a fresh lock until Complete runs or it goes stale again.
-            takeOver.CommandText = "UPDATE RemoteCommandLogs SET UpdatedUtc = $now WHERE CommandId = $id;";
+            // holds a fresh lock until Complete runs or it goes stale again. The update matches
+            // the stale timestamp just read, so of two concurrent takeovers only one changes the
+            // row and runs the command.
+            takeOver.CommandText = "UPDATE RemoteCommandLogs SET UpdatedUtc = $now WHERE CommandId = $id AND Status = 'Processing' AND UpdatedUtc = $old;";
             takeOver.Parameters.AddWithValue("$id", commandId);
             takeOver.Parameters.AddWithValue("$now", nowUtc);
-            takeOver.ExecuteNonQuery();
+            takeOver.Parameters.AddWithValue("$old", updatedUtcRaw);
 
-            return new RemoteCommandClaim(true, false);
+            return new RemoteCommandClaim(takeOver.ExecuteNonQuery() > 0, false);
         }
         catch
         {

@@ -39,7 +39,7 @@ public static class Loc
     /// Null until the first load completes; public members reach the fields below only through
     /// EnsureLoaded.
     /// </summary>
-    private static Dictionary<string, LanguageData>? _all;
+    private static volatile Dictionary<string, LanguageData>? _all;
     private static LanguageData? _current;
     private static LanguageData? _fallback;
 
@@ -198,10 +198,12 @@ public static class Loc
                 all[DefaultLanguage] = en;
             }
 
-            _all = all;
             _fallback = en;
             // Start in English unless a language was already chosen.
             _current ??= en;
+            // Published last, so a thread that skips the lock on seeing _all finds _current and
+            // _fallback set.
+            _all = all;
         }
     }
 

@@ -309,7 +309,8 @@ internal sealed class LogUploader : IDisposable
                     List<LogEvent> batch;
                     lock (_pendingGate)
                     {
-                        if (_pending.Count == 0) return;
+                        // Everything is sent, so a file saved by an earlier failure goes too.
+                        if (_pending.Count == 0) { TryDeletePendingFile(); return; }
                         batch = _pending.Take(BatchSize).ToList();
                     }
 

@@ -2,11 +2,6 @@ namespace BackupManager.Core.Model;
 
 using BackupManager.Core.Naming;
 
-/// <summary>Пункт задания, который по отдельности архивируется и сохраняется.</summary>
-/// <param name="Name">Имя папки / базы / инф.базы — подставляется в имя архива.</param>
-/// <param name="Job">Однопунктный срез задания: ровно один источник или одна база/инф.база.</param>
-public sealed record JobItem(string Name, BackupJob Job);
-
 /// <summary>
 /// Разворачивает <i>поэлементное</i> задание (например, полное резервное копирование каждой папки
 /// или каждой базы) в набор самодостаточных однопунктных срезов.

@@ -64,7 +64,8 @@ namespace BackupManager.Core.Notifications
         {
             var url = $"https://tapi.bale.ai/bot{_settings.BotToken}/sendMessage";
             var payload = new { chat_id = chatId, text = message, parse_mode = "Markdown" };
-            await _http.PostAsJsonAsync(url, payload);
+            using var response = await _http.PostAsJsonAsync(url, payload);
+            response.EnsureSuccessStatusCode();
         }
     }
 }

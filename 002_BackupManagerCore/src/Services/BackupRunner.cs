@@ -28,7 +28,7 @@ public class RunningBackup
 
     public void Pause()
     {
-        if (IsPaused || _process.HasExited)
+        if (IsPaused || Completion.IsCompleted || _process.HasExited)
             return;
         ProcessSuspension.Suspend(_process);
         IsPaused = true;
@@ -36,7 +36,7 @@ public class RunningBackup
 
     public void Resume()
     {
-        if (!IsPaused || _process.HasExited)
+        if (!IsPaused || Completion.IsCompleted || _process.HasExited)
             return;
         ProcessSuspension.Resume(_process);
         IsPaused = false;

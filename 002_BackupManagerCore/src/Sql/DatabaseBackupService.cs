@@ -68,8 +68,10 @@ public class DatabaseBackupService
                                   "(service account must have share access): " + backupFile);
             }
 
+            // A remote server writes a local path on its own disks, so that folder is not created
+            // here; a network path is the same folder from both machines.
             var dir = Path.GetDirectoryName(pathForSql);
-            if (!Directory.Exists(dir))
+            if ((IsLocalSql(settings) || IsNetworkPath(pathForSql)) && !Directory.Exists(dir))
                 Directory.CreateDirectory(dir!);
 
             // Escapes for the two SQL contexts. A database a]b becomes [a]]b] inside brackets, and
@@ -398,6 +400,10 @@ public class DatabaseBackupService
         // Cuts the instance name and then the port. MYPC\SQLEXPRESS,1433 leaves MYPC, and
         // localhost,1433 leaves localhost.
         var host = server;
+        // A tcp: or np: prefix says how to connect, not where: tcp:HOST,1433 and np:\\HOST\pipe\...
+        // name HOST.
+        if (host.StartsWith("tcp:", StringComparison.OrdinalIgnoreCase) || host.StartsWith("np:", StringComparison.OrdinalIgnoreCase))
+            host = host[(host.IndexOf(':') + 1)..].TrimStart('\\');
         var backslash = host.IndexOf('\\');
         if (backslash >= 0) host = host.Substring(0, backslash);
         var comma = host.IndexOf(',');
@@ -414,9 +420,8 @@ public class DatabaseBackupService
             host.Equals("::1", StringComparison.OrdinalIgnoreCase))
             return true;
 
-        // LocalDB / named pipe / shared memory to this machine only.
+        // LocalDB / shared memory to this machine only.
         if (host.StartsWith("(localdb)", StringComparison.OrdinalIgnoreCase) ||
-            host.StartsWith("np:", StringComparison.OrdinalIgnoreCase) ||
             host.StartsWith("lpc:", StringComparison.OrdinalIgnoreCase) ||
             host.StartsWith(@"\\.", StringComparison.OrdinalIgnoreCase))
             return true;

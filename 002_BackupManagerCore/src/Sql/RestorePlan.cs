@@ -159,6 +159,10 @@ namespace BackupManager.Core.Sql
 
             foreach (var log in logs)
             {
+                // a duplicate or overlapping log already covered by the logs taken is skipped
+                if (log.LastLsn <= cursorLsn)
+                    continue;
+
                 // a log whose range starts after the cursor means there's a gap
                 if (log.FirstLsn > cursorLsn)
                     break;

@@ -213,8 +213,11 @@ public class SqlRestoreService
     {
         var cache = Path.Combine(backupFolder, CacheFolderName);
         Directory.CreateDirectory(cache);
-        // The decrypted file keeps the encrypted item's file name inside the cache.
+        // The decrypted file keeps the encrypted item's file name inside the cache. An item already
+        // in the cache, such as one extracted from an archive, is decrypted beside itself.
         var target = Path.Combine(cache, Path.GetFileName(path));
+        if (string.Equals(Path.GetFullPath(path), Path.GetFullPath(target), StringComparison.OrdinalIgnoreCase))
+            target = Path.Combine(cache, "_plain_" + Path.GetFileName(path));
         await BackupFileCrypto.DecryptFileAsync(path, target, password);
         return target;
     }
@@ -408,7 +411,7 @@ public class SqlRestoreService
                 // The stamp uses local time to the second. INIT overwrites any earlier backup sets
                 // in a file of the same name.
                 var stamp = DateTime.Now.ToString("yyyy-MM-dd_HHmmss");
-                safetyFile = System.IO.Path.Combine(safetyBackupFolder!, $"{targetDatabase}_PRE_RESTORE_{stamp}.bak");
+                safetyFile = System.IO.Path.Combine(safetyBackupFolder!, $"{Naming.ArchiveNaming.SanitizeJobName(targetDatabase)}_PRE_RESTORE_{stamp}.bak");
                 progress?.Report(Localization.Loc.T("sql.safety_taking"));
                 // COPY_ONLY keeps this extra backup out of the target's regular backup chain.
                 // COMPRESSION is added only when the edition check allows it.
@@ -638,7 +641,8 @@ public class SqlRestoreService
         };
         // The caller owns the opened connection and must dispose it.
         var connection = new SqlConnection(masterSettings.GetConnectionString());
-        await connection.OpenAsync(ct);
+        try { await connection.OpenAsync(ct); }
+        catch { connection.Dispose(); throw; }
         return connection;
     }
 

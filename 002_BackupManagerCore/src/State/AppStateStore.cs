@@ -50,6 +50,7 @@ public class AppStateStore
         catch (Exception ex)
         {
             // Never crash the UI on load — fall back to defaults.
+            AppLogger.Error("Loading app state failed", ex);
             return new AppState();
         }
     }

@@ -66,6 +66,8 @@ public static class PermissionKeys
         new(ServiceView, Loc.T("perm.cat_service"), Loc.T("perm.service_view")),
         new(ServiceManage, Loc.T("perm.cat_service"), Loc.T("perm.service_manage")),
 
+        new(LogsView, Loc.T("perm.cat_logs"), Loc.T("perm.logs_view")),
+
         new(SettingsView, Loc.T("perm.cat_settings"), Loc.T("perm.settings_view")),
         new(SettingsEdit, Loc.T("perm.cat_settings"), Loc.T("perm.settings_edit")),
 

@@ -18,8 +18,8 @@ public class UserAccount
     public HashSet<string> Permissions { get; set; } = new(StringComparer.OrdinalIgnoreCase);
 
     /// <summary>
-    /// SuperAdmin passes every check, even for keys absent from Permissions.
+    /// Admin passes every check, even for keys absent from Permissions.
     /// </summary>
     public bool HasPermission(string permissionKey)
-        => Role == UserRole.SuperAdmin || Permissions.Contains(permissionKey);
+        => Role == UserRole.Admin || Permissions.Contains(permissionKey);
 }

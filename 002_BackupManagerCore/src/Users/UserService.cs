@@ -131,7 +131,7 @@ public class UserService
     /// </summary>
     public UserAccount CreateUser(string username, string displayName, string password, UserRole role, IEnumerable<string> permissions)
     {
-        if (_userStore.FindByUsername(username) is not null)
+        if (_userStore.FindByUsername(username.Trim()) is not null)
             throw new InvalidOperationException(Loc.T("users.username_exists"));
 
         EnsureUserSlotAvailable();

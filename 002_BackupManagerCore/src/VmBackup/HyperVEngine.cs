@@ -49,7 +49,7 @@ function Invoke-Byy {
             Invoke-Command -Session $s -ScriptBlock {
                 param($b, $a)
                 if ($a) { foreach ($k in $a.Keys) { Set-Item -Path ('env:' + $k) -Value ([string]$a[$k]) } }
-                try { & $b }
+                try { & ([scriptblock]::Create([string]$b)) }
                 finally { if ($a) { foreach ($k in $a.Keys) { Remove-Item -Path ('env:' + $k) -ErrorAction SilentlyContinue } } }
             } -ArgumentList $Block, $Vars
         }
@@ -363,12 +363,16 @@ if (($r -join ' ') -notmatch '""ok""\s*:\s*true') { exit 1 }";
         op.Status = "Running";
         op.BackupPath = dated;
 
-        var r = await PowerShellRunner.RunAsync(ps, env, ct, 6 * 3600);
+        // A cancelled export still removes its checkpoint, with a token that is not cancelled.
+        var export = PowerShellRunner.RunAsync(ps, env, ct, 6 * 3600);
+        try { await export; }
+        catch (OperationCanceledException) { await CleanupSnapshotAsync(host, job.VmId, env["BYY_SNAP"]!, CancellationToken.None); throw; }
+        var r = await export;
         op.EndTime = DateTime.UtcNow;
         if (!r.Ok)
         {
             VmEngineShared.MarkInvalid(dated, "export failed: " + Summarize(r));
-            await CleanupSnapshotAsync(host, job.VmId, env["BYY_SNAP"]!, ct);
+            await CleanupSnapshotAsync(host, job.VmId, env["BYY_SNAP"]!, CancellationToken.None);
             return VmEngineShared.Fail("Hyper-V export failed: " + Summarize(r));
         }
 

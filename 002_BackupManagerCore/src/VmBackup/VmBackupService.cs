@@ -366,7 +366,7 @@ public sealed class VmBackupService
         {
             // Cleanup runs on every path after the lock was taken; the semaphore is released last,
             // so a new backup of this VM cannot start while this one's entries are still present.
-            if (cts is not null) _cancels.TryRemove(op.Id, out _);
+            if (cts is not null) { _cancels.TryRemove(op.Id, out _); cts.Dispose(); }
             ActiveOps.TryRemove(op.Id, out _);
             run?.Dispose();
             sem.Release();
@@ -447,6 +447,8 @@ public sealed class VmBackupService
             // is the plain-folder case.
             CleanupTemp(tempExtract);
             sem.Release();
+            // The key is this restore's own id, so its lock goes with it.
+            _vmLocks.TryRemove(op.VmId, out _);
         }
     }
 

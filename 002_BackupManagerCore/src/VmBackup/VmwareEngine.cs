@@ -201,7 +201,7 @@ Get-VM | ForEach-Object {
         memMB = $_.MemoryMB
         disks = $disks
         used = $used
-        version = $_.Version
+        version = [string]$_.Version
     } | ConvertTo-Json -Compress
 }
 """ + Suffix;
@@ -296,9 +296,9 @@ try { Get-HardDisk -VM $vm | ForEach-Object { $disks += [long]($_.CapacityGB * 1
             // nothing to remove. For a running VM, the script takes a snapshot, makes a linked
             // clone of that snapshot and then a thick full clone of the linked clone, and exports
             // the full clone. The linked clone is removed and nulled as soon as the full clone
-            // exists, so finally does not remove it twice. Cleanup errors are swallowed so that
-            // they cannot replace the reported result. A caught error prints ok=false, and $exitOk
-            // stays false, giving exit 1.
+            // exists, so finally does not remove it twice. Cleanup errors cannot replace the
+            // reported result; a failed removal only adds cleaned=false. A caught error prints
+            // ok=false, and $exitOk stays false, giving exit 1.
             string script = Prefix + """
 $mode = ''
 $linked = $null
@@ -358,15 +358,17 @@ try {
 } catch {
     [pscustomobject]@{ ok = $false; error = $_.Exception.Message } | ConvertTo-Json -Compress
 } finally {
+    $cleaned = $true
     if ($full) {
-        try { Remove-VM -VM $full -DeletePermanently -Confirm:$false -ErrorAction Continue | Out-Null } catch {}
+        try { Remove-VM -VM $full -DeletePermanently -Confirm:$false -ErrorAction Stop | Out-Null } catch { $cleaned = $false }
     }
     if ($linked) {
-        try { Remove-VM -VM $linked -DeletePermanently -Confirm:$false -ErrorAction Continue | Out-Null } catch {}
+        try { Remove-VM -VM $linked -DeletePermanently -Confirm:$false -ErrorAction Stop | Out-Null } catch { $cleaned = $false }
     }
     if ($snap) {
-        try { Remove-Snapshot -Snapshot $snap -Confirm:$false -ErrorAction Continue | Out-Null } catch {}
+        try { Remove-Snapshot -Snapshot $snap -Confirm:$false -ErrorAction Stop | Out-Null } catch { $cleaned = $false }
     }
+    if (-not $cleaned) { [pscustomobject]@{ cleaned = $false } | ConvertTo-Json -Compress }
 }
 if (-not $exitOk) { exit 1 }
 """ + Suffix;
@@ -428,7 +430,7 @@ if (-not $exitOk) { exit 1 }
                 Bytes = manifest.SizeBytes,
                 VmId = job.VmId,
                 VmName = job.VmName,
-                SnapshotCleaned = true,
+                SnapshotCleaned = !r.StdOut.Contains("\"cleaned\":false", StringComparison.OrdinalIgnoreCase),
                 ApplicationConsistent = job.Quiesce,
                 Manifest = manifest
             };
@@ -487,8 +489,9 @@ if (-not $exitOk) { exit 1 }
             env["BYY_TARGET_HOST"] = request.TargetHostName ?? host.HostOrLocal;
             env["BYY_OVERWRITE"] = request.OverwriteExisting ? "1" : "0";
             // Unless overwrite is set, an existing VM or vApp with the target name stops the
-            // import. A datastore that is named but not found also stops it. With no datastore
-            // given, Import-VApp receives no Datastore parameter.
+            // import. A datastore that is named but not found also stops it. With overwrite set,
+            // an existing VM of that name is removed after that check, and a powered-on one stops
+            // the import. With no datastore given, Import-VApp receives no Datastore parameter.
             string script = Prefix + """
 if (-not [string]::IsNullOrWhiteSpace($env:BYY_NAME) -and $env:BYY_OVERWRITE -ne '1') {
     $exists = Get-VM -Name $env:BYY_NAME -ErrorAction SilentlyContinue
@@ -499,6 +502,13 @@ $dsCheck = $null
 if (-not [string]::IsNullOrWhiteSpace($env:BYY_DS)) {
     $dsCheck = Get-Datastore -Name $env:BYY_DS -ErrorAction SilentlyContinue
     if (-not $dsCheck) { throw "datastore not found: $env:BYY_DS" }
+}
+if (-not [string]::IsNullOrWhiteSpace($env:BYY_NAME) -and $env:BYY_OVERWRITE -eq '1') {
+    $existing = Get-VM -Name $env:BYY_NAME -ErrorAction SilentlyContinue
+    if ($existing) {
+        if ($existing.PowerState -eq 'PoweredOn') { throw "VM '$env:BYY_NAME' is powered on — stop it first, then restore with overwrite" }
+        Remove-VM -VM $existing -DeletePermanently -Confirm:$false -ErrorAction Stop | Out-Null
+    }
 }
 $importParams = @{
     Source = $env:BYY_OVF
