@@ -1,4 +1,5 @@
 using BackupManager.Core.Models;
+using BackupManager.Core.Security;
 using BackupManager.Core.Services;
 
 namespace BackupManager.Tests;
@@ -160,9 +161,9 @@ public class BackupFileCryptoTests
         var data = new byte[2 * 65536 + 100];
         Random.Shared.NextBytes(data);
         File.WriteAllBytes(In("db.bak"), data);
-        await BackupManager.Core.Security.BackupFileCrypto.EncryptFileAsync(In("db.bak"), In("db.enc"), "secret");
+        await BackupFileCrypto.EncryptFileAsync(In("db.bak"), In("db.enc"), "secret");
 
-        await BackupManager.Core.Security.BackupFileCrypto.DecryptFileAsync(In("db.enc"), In("db.out"), "secret");
+        await BackupFileCrypto.DecryptFileAsync(In("db.enc"), In("db.out"), "secret");
         Assert.Equal(data, File.ReadAllBytes(In("db.out")));
 
         // Header 22 bytes, then chunks of 4 + 12 + 65536 + 16 bytes: the first two change places.
@@ -172,10 +173,10 @@ public class BackupFileCryptoTests
             .Concat(file[header..(header + chunk)]).Concat(file[(header + 2 * chunk)..]).ToArray();
         File.WriteAllBytes(In("swapped.enc"), swapped);
         await Assert.ThrowsAsync<InvalidDataException>(() =>
-            BackupManager.Core.Security.BackupFileCrypto.DecryptFileAsync(In("swapped.enc"), In("swapped.out"), "secret"));
+            BackupFileCrypto.DecryptFileAsync(In("swapped.enc"), In("swapped.out"), "secret"));
 
         File.WriteAllBytes(In("cut.enc"), file[..(header + chunk + 2)]);
         await Assert.ThrowsAsync<InvalidDataException>(() =>
-            BackupManager.Core.Security.BackupFileCrypto.DecryptFileAsync(In("cut.enc"), In("cut.out"), "secret"));
+            BackupFileCrypto.DecryptFileAsync(In("cut.enc"), In("cut.out"), "secret"));
     }
 }
