@@ -1,3 +1,4 @@
+using BackupManager.Application.Jobs;
 using BackupManager.Application.Updates;
 using BackupManager.Core;
 using BackupManager.Core.Abstractions;
@@ -10,9 +11,11 @@ using BackupManager.Infrastructure.DependencyInjection;
 using BackupManager.Infrastructure.Updates;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Hosting.WindowsServices;
 using Microsoft.Extensions.Logging;
 using Serilog;
 using Serilog.Core;
+using Serilog.Events;
 
 namespace BackupManager.Service;
 
@@ -23,16 +26,16 @@ public class Program
         var paths = new AppPaths();
         paths.EnsureCreated();
 
-        var logLevel = new LoggingLevelSwitch(Serilog.Events.LogEventLevel.Information);
+        var logLevel = new LoggingLevelSwitch(LogEventLevel.Information);
         Log.Logger = new LoggerConfiguration()
             .MinimumLevel.ControlledBy(logLevel)
             .Enrich.FromLogContext()
             .WriteTo.File(Path.Combine(paths.LogsDirectory, "копии-.log"),
-                rollingInterval: Serilog.RollingInterval.Day,
+                rollingInterval: RollingInterval.Day,
                 retainedFileCountLimit: 30,
                 fileSizeLimitBytes: 32 * 1024 * 1024,
                 rollOnFileSizeLimit: true)
-            .WriteTo.Console(restrictedToMinimumLevel: Serilog.Events.LogEventLevel.Information,
+            .WriteTo.Console(restrictedToMinimumLevel: LogEventLevel.Information,
                 outputTemplate: "[{Timestamp:HH:mm:ss} {Level:u3}] {Message:lj}{NewLine}{Exception}")
             .CreateLogger();
 
@@ -67,13 +70,13 @@ public class Program
                 sp.GetRequiredService<IUpdateSource>(),
                 sp.GetRequiredService<IInstallerLauncher>(),
                 new BackupIdleGate(
-                    sp.GetRequiredService<BackupManager.Application.Jobs.JobLockManager>(),
+                    sp.GetRequiredService<JobLockManager>(),
                     sp.GetRequiredService<RunningOperations>(),
-                    sp.GetRequiredService<System.TimeProvider>()),
-                new BackupManager.Infrastructure.Updates.UpdateFolderGuard(),
+                    sp.GetRequiredService<TimeProvider>()),
+                new UpdateFolderGuard(),
                 sp.GetRequiredService<UpdateTrust>(),
-                sp.GetRequiredService<System.TimeProvider>(),
-                sp.GetRequiredService<Microsoft.Extensions.Logging.ILogger<UpdateService>>(),
+                sp.GetRequiredService<TimeProvider>(),
+                sp.GetRequiredService<ILogger<UpdateService>>(),
                 () => sp.GetRequiredService<IpcConnections>().Count));
 
             builder.Services.AddSingleton<IBackupManagerService, BackupManagerService>();
@@ -117,17 +120,17 @@ public class Program
             await host.Services.GetRequiredService<IHistoryStore>().InitializeAsync(CancellationToken.None);
 
             await InitialAdminHandover.ApplyAsync(host.Services.GetRequiredService<IAppPaths>(),
-                host.Services.GetRequiredService<ISettingsRepository>(),
+                settingsRepository,
                 host.Services.GetRequiredService<ISecretStore>(),
                 "admin.recovery.pending",
                 host.Services.GetRequiredService<ILoggerFactory>().CreateLogger("BackupManager.Service"),
                 CancellationToken.None);
 
-            var logSettings = (await host.Services.GetRequiredService<ISettingsRepository>().GetAsync(CancellationToken.None)).Logging;
+            var logSettings = (await settingsRepository.GetAsync(CancellationToken.None)).Logging;
             LogLevelSetting.Apply(logLevel, logSettings.MinimumLevel, host.Services.GetRequiredService<ILoggerFactory>().CreateLogger("BackupManager.Service"));
 
             Log.Information("Служба резервного копирования: каталог данных {DataDirectory}, режим службы Windows: {IsService}",
-                paths.DataDirectory, Microsoft.Extensions.Hosting.WindowsServices.WindowsServiceHelpers.IsWindowsService());
+                paths.DataDirectory, WindowsServiceHelpers.IsWindowsService());
 
             await host.RunAsync();
             return 0;
