@@ -13,11 +13,11 @@ namespace BackupManager.Core.Engine;
 /// </summary>
 public static class CrossProcessJobLock
 {
-    public static bool TryAcquire(System.Guid jobId, string? jobName, out Action? release)
+    public static bool TryAcquire(Guid jobId, string? jobName, out Action? release)
     {
         release = null;
         string key;
-        if (jobId != System.Guid.Empty)
+        if (jobId != Guid.Empty)
         {
             key = $"Global\\ZenvoMex.Job.{jobId:N}";
         }
@@ -29,11 +29,10 @@ public static class CrossProcessJobLock
             key = @"Global\ZenvoMex.Job." + safe;
         }
 
-        System.Threading.Semaphore sem;
-        bool createdNew;
+        Semaphore sem;
         try
         {
-            sem = new System.Threading.Semaphore(1, 1, key, out createdNew);
+            sem = new Semaphore(1, 1, key, out _);
         }
         catch
         {

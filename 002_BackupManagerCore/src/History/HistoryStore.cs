@@ -37,7 +37,7 @@ namespace BackupManager.Core.History
         /// is not reentrant. The Internal helpers must therefore never call the public methods, or
         /// that call would wait forever.
         /// </summary>
-        private readonly System.Threading.SemaphoreSlim _lock = new System.Threading.SemaphoreSlim(1, 1);
+        private readonly SemaphoreSlim _lock = new(1, 1);
 
         public HistoryStore(AppDatabase database)
         {
@@ -51,12 +51,12 @@ namespace BackupManager.Core.History
         /// <summary>
         /// Opens the database once under the lock, so a missing or locked app.db shows at start.
         /// </summary>
-        public System.Threading.Tasks.Task InitializeAsync(System.Threading.CancellationToken ct)
+        public Task InitializeAsync(CancellationToken ct)
         {
             _lock.Wait(ct);
             try { using var connection = _database.OpenConnection(); }
             finally { _lock.Release(); }
-            return System.Threading.Tasks.Task.CompletedTask;
+            return Task.CompletedTask;
         }
 
         public List<BackupHistory> Load()

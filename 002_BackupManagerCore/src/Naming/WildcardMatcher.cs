@@ -36,32 +36,32 @@ public static class WildcardMatcher
             return true;
         }
 
-        var ni = 0;
-        var pi = 0;
-        var star = -1;
-        var starNi = 0;
+        var nameIndex = 0;
+        var patternIndex = 0;
+        var starPatternIndex = -1;
+        var starNameIndex = 0;
 
-        while (ni < name.Length)
+        while (nameIndex < name.Length)
         {
-            if (pi < pattern.Length && IsCharMatch(name[ni], pattern[pi]))
+            if (patternIndex < pattern.Length && IsCharMatch(name[nameIndex], pattern[patternIndex]))
             {
-                ni++;
-                pi++;
+                nameIndex++;
+                patternIndex++;
             }
-            else if (pi < pattern.Length && pattern[pi] == '*')
+            else if (patternIndex < pattern.Length && pattern[patternIndex] == '*')
             {
-                star = pi;
-                starNi = ni;
-                pi++;
+                starPatternIndex = patternIndex;
+                starNameIndex = nameIndex;
+                patternIndex++;
             }
-            else if (star >= 0)
+            else if (starPatternIndex >= 0)
             {
                 // This backtracks by letting the last star take one more name character and
                 // retrying the pattern from just after it; for report.bak against *.bak the star
                 // takes r, e, p, o, r, t before .bak lines up.
-                pi = star + 1;
-                starNi++;
-                ni = starNi;
+                patternIndex = starPatternIndex + 1;
+                starNameIndex++;
+                nameIndex = starNameIndex;
             }
             else
             {
@@ -71,12 +71,12 @@ public static class WildcardMatcher
 
         // Trailing stars can match nothing, so ab fits ab*, while any other leftover pattern
         // character means the name ran out too early.
-        while (pi < pattern.Length && pattern[pi] == '*')
+        while (patternIndex < pattern.Length && pattern[patternIndex] == '*')
         {
-            pi++;
+            patternIndex++;
         }
 
-        return pi == pattern.Length;
+        return patternIndex == pattern.Length;
     }
 
     private static bool IsCharMatch(char nameChar, char patternChar)

@@ -259,7 +259,7 @@ public static class ClientIdentitySignature
         {
             using var key = RSA.Create();
             key.ImportSubjectPublicKeyInfo(Convert.FromBase64String(identity.PublicKey), out _);
-            return Verify(BuildStorageUsagePayload(usage), usage.Signature!, key);
+            return Verify(BuildStorageUsagePayload(usage), usage.Signature, key);
         }
         catch (Exception exception) when (exception is FormatException or CryptographicException)
         {
@@ -275,7 +275,7 @@ public static class ClientIdentitySignature
     /// </summary>
     public static string BuildJobsPayload(BackupReport report)
     {
-        var builder = new System.Text.StringBuilder("jobs-v1\n");
+        var builder = new StringBuilder("jobs-v1\n");
         Write(report.ReportId.ToString("D"));
         // Имя клиента и машина входят в подписанный текст, чтобы подмена
         // заявленной принадлежности ломала проверку.

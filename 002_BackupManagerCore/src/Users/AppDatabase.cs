@@ -88,7 +88,7 @@ public sealed class AppDatabase
                 // ExecuteScalar returns the count as a boxed 64-bit integer, and Convert.ToInt64
                 // with the null fallback turns it into a number: a count of 1 returns early, and 0
                 // carries on to the script.
-                if (System.Convert.ToInt64(check.ExecuteScalar() ?? 0L) > 0L)
+                if (Convert.ToInt64(check.ExecuteScalar() ?? 0L) > 0L)
                 {
                     return;
                 }

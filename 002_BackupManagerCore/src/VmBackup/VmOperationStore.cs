@@ -297,8 +297,7 @@ public sealed class VmInventoryStore
             using var cmd = conn.CreateCommand();
             cmd.CommandText = "SELECT Value FROM VmSignals WHERE Key = $k";
             cmd.Parameters.AddWithValue("$k", key);
-            var result = cmd.ExecuteScalar() as string;
-            return result;
+            return cmd.ExecuteScalar() as string;
         }
         catch { return null; }
         finally { _lock.Release(); }
