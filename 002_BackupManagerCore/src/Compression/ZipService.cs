@@ -7,6 +7,7 @@
  * cancellation the partly written ZIP set is deleted; other errors are logged and rethrown.
  */
 using System.IO.Compression;
+using BackupManager.Core.Localization;
 using BackupManager.Core.Logging;
 using BackupManager.Core.Monitoring;
 using BackupManager.Core.Utils;
@@ -169,7 +170,7 @@ public class ZipService
         try
         {
             if (!Directory.Exists(sourceFolder))
-                throw new DirectoryNotFoundException(BackupManager.Core.Localization.Loc.F("engine.source_not_found", sourceFolder));
+                throw new DirectoryNotFoundException(Loc.F("engine.source_not_found", sourceFolder));
 
             if (!Directory.Exists(destinationFolder))
                 Directory.CreateDirectory(destinationFolder);

@@ -25,6 +25,7 @@ using BackupManager.Core.State;
 using BackupManager.Core.Storage;
 using BackupManager.Core.Users;
 using BackupManager.Core.Utils;
+using BackupManager.Core.VmBackup;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace BackupManager.Core.DependencyInjection;
@@ -146,7 +147,7 @@ public static class ServiceRegistration
             // downgraded from HTTP/1.1. Connects give up after 8 seconds, only TLS 1.2 or 1.3 is
             // negotiated, and a system proxy is used with the process's default credentials.
             DefaultRequestVersion = System.Net.HttpVersion.Version11,
-            DefaultVersionPolicy = System.Net.Http.HttpVersionPolicy.RequestVersionExact,
+            DefaultVersionPolicy = HttpVersionPolicy.RequestVersionExact,
         }));
         // Transient registrations give a new instance on every resolution, unlike the singletons
         // around them.
@@ -178,13 +179,13 @@ public static class ServiceRegistration
         services.AddSingleton<JobHost>();
         // The VM backup stores, inventory refresher, backup service and scheduler are singletons,
         // created lazily the first time something asks for them.
-        services.AddSingleton<BackupManager.Core.VmBackup.VmHostStore>();
-        services.AddSingleton<BackupManager.Core.VmBackup.VmJobStore>();
-        services.AddSingleton<BackupManager.Core.VmBackup.VmOperationStore>();
-        services.AddSingleton<BackupManager.Core.VmBackup.VmInventoryStore>();
-        services.AddSingleton<BackupManager.Core.VmBackup.VmInventoryRefresher>();
-        services.AddSingleton<BackupManager.Core.VmBackup.VmBackupService>();
-        services.AddSingleton<BackupManager.Core.VmBackup.VmBackupScheduler>();
+        services.AddSingleton<VmHostStore>();
+        services.AddSingleton<VmJobStore>();
+        services.AddSingleton<VmOperationStore>();
+        services.AddSingleton<VmInventoryStore>();
+        services.AddSingleton<VmInventoryRefresher>();
+        services.AddSingleton<VmBackupService>();
+        services.AddSingleton<VmBackupScheduler>();
 
         // The same collection is returned so the call can be chained with further registrations.
         return services;

@@ -18,6 +18,7 @@ using BackupManager.Core.Monitoring;
 using BackupManager.Core.Notifications;
 using BackupManager.Core.Panel;
 using BackupManager.Core.Retention;
+using BackupManager.Core.Security;
 using BackupManager.Core.Sql;
 using BackupManager.Core.State;
 using BackupManager.Core.Storage;
@@ -752,7 +753,7 @@ public class BackupEngine
             {
                 // Skip parts already encrypted by a prior attempt — otherwise an upload
                 // retry would encrypt the file again.
-                if (!BackupManager.Core.Security.BackupFileCrypto.IsEncrypted(part))
+                if (!BackupFileCrypto.IsEncrypted(part))
                 {
                     var dir = Path.GetDirectoryName(part);
                     if (!string.IsNullOrEmpty(dir))
@@ -763,7 +764,7 @@ public class BackupEngine
                         var temp = Path.Combine(dir, Path.GetRandomFileName());
                         try
                         {
-                            await BackupManager.Core.Security.BackupFileCrypto.EncryptFileAsync(
+                            await BackupFileCrypto.EncryptFileAsync(
                                 part, temp, security.Password);
                             // The overwriting move puts the fully written ciphertext in place of
                             // the plaintext part in a single step, so a part is either all

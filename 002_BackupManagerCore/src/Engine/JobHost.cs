@@ -11,8 +11,8 @@ namespace BackupManager.Core.Engine;
 public sealed class JobHost : IDisposable
 {
     private readonly Scheduler _scheduler;
-    private System.Threading.Semaphore? _gate;
-    private System.Threading.Timer? _retryTimer;
+    private Semaphore? _gate;
+    private Timer? _retryTimer;
     private bool _loopsStarted;
     private bool _disposed;
     private readonly object _sync = new();
@@ -36,7 +36,7 @@ public sealed class JobHost : IDisposable
         }
 
         AppLogger.Info("JobHost: another process holds the scheduler gate; retrying every 15s");
-        _retryTimer = new System.Threading.Timer(
+        _retryTimer = new Timer(
             RetryAcquire,
             null,
             TimeSpan.FromSeconds(15),
@@ -69,7 +69,7 @@ public sealed class JobHost : IDisposable
     {
         try
         {
-            var sem = new System.Threading.Semaphore(1, 1, GateName, out bool created);
+            var sem = new Semaphore(1, 1, GateName, out bool created);
             if (!sem.WaitOne(TimeSpan.Zero))
             {
                 sem.Dispose();

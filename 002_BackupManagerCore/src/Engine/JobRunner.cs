@@ -6,6 +6,7 @@
  * code. A permitted run goes through RunWithRetryAsync, which repeats failed attempts after a
  * short wait, and the cross-process lock is released whatever the outcome.
  */
+using BackupManager.Core.Interfaces;
 using BackupManager.Core.Licensing;
 using BackupManager.Core.Models;
 using BackupManager.Core.Panel;
@@ -18,10 +19,10 @@ public class JobRunner
     private readonly BackupEngine _backupEngine;
     private readonly LicenseService _licenseService;
     private readonly UpdateGate _updateGate;
-    private readonly BackupManager.Core.Interfaces.IJobStore _jobStore;
+    private readonly IJobStore _jobStore;
     private const int RetryDelaySeconds = 5;
 
-    public JobRunner(BackupEngine backupEngine, LicenseService licenseService, UpdateGate updateGate, BackupManager.Core.Interfaces.IJobStore jobStore)
+    public JobRunner(BackupEngine backupEngine, LicenseService licenseService, UpdateGate updateGate, IJobStore jobStore)
     {
         _backupEngine = backupEngine;
         _licenseService = licenseService;

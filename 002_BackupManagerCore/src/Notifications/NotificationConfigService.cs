@@ -89,7 +89,7 @@ namespace BackupManager.Core.Notifications
 
                 // RoundtripKind keeps the UTC kind of the "O" string written by Save; if parsing
                 // fails, FetchedUtc keeps whatever the JSON carried.
-                if (DateTime.TryParse(reader.GetString(1), null, System.Globalization.DateTimeStyles.RoundtripKind, out var fetched))
+                if (DateTime.TryParse(reader.GetString(1), null, DateTimeStyles.RoundtripKind, out var fetched))
                     config.FetchedUtc = fetched;
 
                 return config;

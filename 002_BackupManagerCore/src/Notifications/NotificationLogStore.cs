@@ -10,6 +10,7 @@ using System;
 using System.Collections.Generic;
 using System.Data.Common;
 using System.Globalization;
+using BackupManager.Core.Logging;
 using BackupManager.Core.Users;
 using Microsoft.Data.Sqlite;
 
@@ -39,7 +40,7 @@ namespace BackupManager.Core.Notifications
         /// <summary>
         /// A blocking wait, not async; it serializes only callers that share this instance.
         /// </summary>
-        private readonly System.Threading.SemaphoreSlim _lock = new(1, 1);
+        private readonly SemaphoreSlim _lock = new(1, 1);
 
         public NotificationLogStore(AppDatabase db) { _db = db; }
 
@@ -65,7 +66,7 @@ namespace BackupManager.Core.Notifications
             catch (Exception ex)
             {
                 // A failed write is only logged, and the caller gets no signal.
-                BackupManager.Core.Logging.AppLogger.Warning("NotificationLog write failed: " + ex.Message);
+                AppLogger.Warning("NotificationLog write failed: " + ex.Message);
             }
             finally
             {
@@ -93,7 +94,7 @@ namespace BackupManager.Core.Notifications
                     list.Add(new NotificationLogItem
                     {
                         Id = r.GetInt64(0),
-                        CreatedUtc = DateTime.Parse(r.GetString(1), null, System.Globalization.DateTimeStyles.RoundtripKind).ToUniversalTime(),
+                        CreatedUtc = DateTime.Parse(r.GetString(1), null, DateTimeStyles.RoundtripKind).ToUniversalTime(),
                         Category = r.GetString(2),
                         Channel = r.GetString(3),
                         Success = r.GetInt64(4) != 0,
@@ -106,7 +107,7 @@ namespace BackupManager.Core.Notifications
             }
             catch (Exception ex)
             {
-                BackupManager.Core.Logging.AppLogger.Warning("NotificationLog read failed: " + ex.Message);
+                AppLogger.Warning("NotificationLog read failed: " + ex.Message);
                 // On failure an empty list is returned, so callers see no history rather than an
                 // error.
                 return new List<NotificationLogItem>();

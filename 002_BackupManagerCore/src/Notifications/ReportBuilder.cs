@@ -9,6 +9,7 @@
 using System.Text;
 using System.Text.RegularExpressions;
 using BackupManager.Core.Localization;
+using BackupManager.Core.Logging;
 using BackupManager.Core.Models;
 using BackupManager.Core.Utils;
 
@@ -163,7 +164,7 @@ public static class ReportBuilder
         }
         catch (Exception ex)
         {
-            BackupManager.Core.Logging.AppLogger.Error("Failed to render notification image", ex);
+            AppLogger.Error("Failed to render notification image", ex);
             return null;
         }
     }
@@ -356,7 +357,7 @@ public static class ReportBuilder
     {
         try
         {
-            var recentErrors = BackupManager.Core.Logging.AppLogger.SnapshotRecentErrors();
+            var recentErrors = AppLogger.SnapshotRecentErrors();
             // Returns null rather than an empty string, so the IsNullOrWhiteSpace checks in
             // BuildBackupTokens blank out the log block.
             if (recentErrors.Count == 0) return null;

@@ -154,7 +154,7 @@ public static class UpdateInstaller
             using var http = new HttpClient(handler)
             {
                 // No total timeout; the caller's cancellation token stops a download.
-                Timeout = System.Threading.Timeout.InfiniteTimeSpan,
+                Timeout = Timeout.InfiniteTimeSpan,
             };
             http.DefaultRequestHeaders.UserAgent.ParseAdd("ZenvoMex-Updater");
 

@@ -50,14 +50,14 @@ public class DatabaseBackupService
             // fails with "cannot be opened" even when the folder exists in Explorer.
             if (IsNetworkPath(backupFile) && IsLocalSql(settings))
             {
-                var staging = System.IO.Path.Combine(
+                var staging = Path.Combine(
                     Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
                     "BackupManager", "Temp");
                 Directory.CreateDirectory(staging);
 
                 // Keeps only the file name, so \\srv\share\db.bak is staged as db.bak in the
                 // staging folder. The stale copy is removed first.
-                pathForSql = System.IO.Path.Combine(staging, System.IO.Path.GetFileName(backupFile));
+                pathForSql = Path.Combine(staging, Path.GetFileName(backupFile));
                 stagingUsed = true;
                 TryDelete(pathForSql);
                 AppLogger.Warning("SQL backup target is a network path; writing to local staging first: " + pathForSql);
@@ -311,7 +311,7 @@ public class DatabaseBackupService
             await connection.OpenAsync();
 
             // Find all log files in the database.
-            var logFiles = new System.Collections.Generic.List<string>();
+            var logFiles = new List<string>();
             // sys.database_files lists the files of the connection's current database, so the
             // database in the connection string decides which logs are shrunk.
             const string findSql = "SELECT name FROM sys.database_files WHERE type_desc = N'LOG';";
@@ -363,7 +363,7 @@ public class DatabaseBackupService
         string full;
         // Relative paths resolve against the current directory. Paths that cannot be resolved
         // count as local.
-        try { full = System.IO.Path.GetFullPath(path); }
+        try { full = Path.GetFullPath(path); }
         catch { return false; }
 
         // UNC paths in either slash form count as network paths.
@@ -371,7 +371,7 @@ public class DatabaseBackupService
             full.StartsWith("//", StringComparison.Ordinal))
             return true;
 
-        var root = System.IO.Path.GetPathRoot(full);
+        var root = Path.GetPathRoot(full);
         // Only drive-letter roots such as Z:\ are checked further. Other roots count as local.
         if (string.IsNullOrEmpty(root) || root.Length < 2 || root[1] != ':') return false;
 
@@ -379,7 +379,7 @@ public class DatabaseBackupService
         {
             // A mapped drive reports DriveType.Network. If the drive cannot be queried, the path
             // counts as local.
-            return new System.IO.DriveInfo(root).DriveType == System.IO.DriveType.Network;
+            return new DriveInfo(root).DriveType == DriveType.Network;
         }
         catch
         {

@@ -411,7 +411,7 @@ public class SqlRestoreService
                 // The stamp uses local time to the second. INIT overwrites any earlier backup sets
                 // in a file of the same name.
                 var stamp = DateTime.Now.ToString("yyyy-MM-dd_HHmmss");
-                safetyFile = System.IO.Path.Combine(safetyBackupFolder!, $"{Naming.ArchiveNaming.SanitizeJobName(targetDatabase)}_PRE_RESTORE_{stamp}.bak");
+                safetyFile = Path.Combine(safetyBackupFolder!, $"{Naming.ArchiveNaming.SanitizeJobName(targetDatabase)}_PRE_RESTORE_{stamp}.bak");
                 progress?.Report(Localization.Loc.T("sql.safety_taking"));
                 // COPY_ONLY keeps this extra backup out of the target's regular backup chain.
                 // COMPRESSION is added only when the edition check allows it.

@@ -1,5 +1,7 @@
 using System.Text.RegularExpressions;
+using BackupManager.Core.Localization;
 using BackupManager.Core.Monitoring;
+using BackupManager.Core.Security;
 
 namespace BackupManager.Core.VmBackup;
 
@@ -67,7 +69,7 @@ function Invoke-Byy {
             ["BYY_HV_USER"] = host.Username ?? "",
             ["BYY_HV_LOCAL"] = host.IsLocalHyperV ? "1" : "0"
         };
-        var pass = string.IsNullOrEmpty(host.PasswordEncrypted) ? "" : BackupManager.Core.Security.SecretProtector.Unprotect(host.PasswordEncrypted);
+        var pass = string.IsNullOrEmpty(host.PasswordEncrypted) ? "" : SecretProtector.Unprotect(host.PasswordEncrypted);
         // a local temp file, deleted by the scripts as soon as read;
         // the environment is only the fallback when no file could be written
         var f = PowerShellRunner.WritePasswordFile(pass);
@@ -86,7 +88,7 @@ function Invoke-Byy {
     {
         if (!host.IsLocalHyperV) return null;
         if (VmPrivileges.IsElevatedOrHyperVAdmin()) return null;
-        return BackupManager.Core.Localization.Loc.T("vm.need_admin");
+        return Loc.T("vm.need_admin");
     }
 
     public async Task<VmEngineVersionInfo> GetEngineInfoAsync(CancellationToken ct = default)
@@ -184,7 +186,7 @@ try {
 if (-not $r) { exit 1 }
 $r";
             var r = await PowerShellRunner.RunAsync(ps, env, ct, 180);
-            if (!r.Ok) throw new InvalidOperationException(BackupManager.Core.Localization.Loc.T("vm.list_failed") + " " + Summarize(r));
+            if (!r.Ok) throw new InvalidOperationException(Loc.T("vm.list_failed") + " " + Summarize(r));
             return PowerShellRunner.DeserializeArray<VmPs>(r.StdOut).Select(v => new VmInfo
             {
                 Id = v.id ?? "",

@@ -9,6 +9,7 @@
  */
 namespace BackupManager.Core.VmBackup;
 
+using BackupManager.Core.Logging;
 using BackupManager.Core.Users;
 using System.Text.Json;
 using Microsoft.Data.Sqlite;
@@ -284,7 +285,7 @@ public sealed class VmInventoryStore
             cmd.Parameters.AddWithValue("$v", value);
             cmd.ExecuteNonQuery();
         }
-        catch (Exception ex) { BackupManager.Core.Logging.AppLogger.Warning("VmSignal write failed: " + ex.Message); }
+        catch (Exception ex) { AppLogger.Warning("VmSignal write failed: " + ex.Message); }
         finally { _lock.Release(); }
     }
 
